@@ -45,6 +45,15 @@ namespace DeskZone
         }
 
         /// <summary>
+        /// True when the action throws an exception of type T (or one derived from it).
+        /// </summary>
+        static bool Throws<T>(Action a) where T : Exception
+        {
+            try { a(); } catch (Exception ex) { return ex is T; }
+            return false;
+        }
+
+        /// <summary>
         /// Turns full paths into a comma-joined list of bare file names, so an ordering result can
         /// be compared as one string. For example, x\b and x\a give "b,a".
         /// </summary>
