@@ -10,7 +10,8 @@ dotnet build tests/DeskZone.Tests.csproj -c Release -nologo -v q
 out=$root/tests/bin/Release/net48
 make -s -C stubs OUT="$root/bin/Release/net48"
 make -s -C stubs OUT="$out"
-runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+pkgs=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")
+runner=$(ls "$pkgs"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
 mkdir -p "$work/home/Desktop"
