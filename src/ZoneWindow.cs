@@ -1656,7 +1656,11 @@ namespace DeskZone
             // Each path is reported to the app before the drag, so files dropped on the desktop
             // are treated as sent by this program.
             foreach (string p in files) app.NoteOut(p); // 拖出去當作自己發的，免得桌面又收回來
-            data.SetFileDropList(files);
+            // FileDrop is set as a string[] (what SetFileDropList stores on Windows; Mono's stores
+            // the StringCollection itself, which the GetData(FileDrop) as string[] readers miss).
+            string[] list = new string[files.Count];
+            files.CopyTo(list, 0);
+            data.SetData(DataFormats.FileDrop, list);
             // The zone id is included so the drop target can tell which zone the drag came from.
             data.SetData(DragTag, Cfg.id);
             // Copy, move and link are all offered; the target picks the effect.
@@ -1895,9 +1899,8 @@ namespace DeskZone
             try
             {
                 DataObject data = new DataObject();
-                StringCollection col = new StringCollection();
-                foreach (string p in paths) col.Add(p);
-                data.SetFileDropList(col);
+                // A string[], as in BeginItemDrag, so Paste reads it back on every platform.
+                data.SetData(DataFormats.FileDrop, paths.ToArray());
                 // Preferred DropEffect is a 4-byte value; cut writes 2 (move) and copy writes 5,
                 // and Paste tests only bit 2 of the first byte.
                 data.SetData("Preferred DropEffect", new MemoryStream(new byte[] { (byte)(cut ? 2 : 5), 0, 0, 0 }));
