@@ -14,14 +14,14 @@ pkgs=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")
 runner=$(ls "$pkgs"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
-mkdir -p "$work/home/Desktop"
+mkdir -p "$work/home/Desktop" "$work/tmp"
 # Our own Xvfb on a display number it picks itself (-displayfd), so parallel runs never clash.
 Xvfb -displayfd 3 -screen 0 1280x800x24 -nolisten tcp 3>"$work/display" 2>/dev/null &
 xvfb=$!
 trap 'kill $xvfb 2>/dev/null; rm -rf "$work"' EXIT
 for i in $(seq 50); do [ -s "$work/display" ] && break; sleep 0.1; done
 set +e
-DISPLAY=:$(cat "$work/display") HOME="$work/home" MONO_REGISTRY_PATH="$work/home/.mono/registry" MONO_IOMAP=all \
+DISPLAY=:$(cat "$work/display") HOME="$work/home" TMPDIR="$work/tmp" MONO_REGISTRY_PATH="$work/home/.mono/registry" MONO_IOMAP=all \
   LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$root/stubs:$PATH" \
   mono "$runner" "$out/DeskZone.Tests.dll" -noappdomain -xml "$work/result.xml" "$@"
 rc=$?
