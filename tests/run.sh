@@ -15,13 +15,18 @@ runner=$(ls "$pkgs"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
 mkdir -p "$work/home/Desktop" "$work/tmp"
-# Our own Xvfb on a display number it picks itself (-displayfd), so parallel runs never clash.
-Xvfb -displayfd 3 -screen 0 1280x800x24 -nolisten tcp 3>"$work/display" 2>/dev/null &
-xvfb=$!
+# Our own Xvfb on a free, high display number (low ones such as :0 may be claimed elsewhere).
+for try in $(seq 20); do
+  n=$((200 + RANDOM % 20000))
+  [ -e "/tmp/.X$n-lock" ] && continue
+  Xvfb ":$n" -screen 0 1280x800x24 -nolisten tcp 2>/dev/null &
+  xvfb=$!
+  for i in $(seq 50); do [ -S "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
+  kill -0 $xvfb 2>/dev/null && [ -S "/tmp/.X11-unix/X$n" ] && break
+done
 trap 'kill $xvfb 2>/dev/null; rm -rf "$work"' EXIT
-for i in $(seq 50); do [ -s "$work/display" ] && break; sleep 0.1; done
 set +e
-DISPLAY=:$(cat "$work/display") HOME="$work/home" TMPDIR="$work/tmp" MONO_REGISTRY_PATH="$work/home/.mono/registry" MONO_IOMAP=all \
+DISPLAY=:$n HOME="$work/home" TMPDIR="$work/tmp" MONO_REGISTRY_PATH="$work/home/.mono/registry" MONO_IOMAP=all \
   LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$root/stubs:$PATH" \
   mono "$runner" "$out/DeskZone.Tests.dll" -noappdomain -xml "$work/result.xml" "$@"
 rc=$?
