@@ -45,15 +45,6 @@ namespace DeskZone.Tests
             }
         }
 
-        // A killed app leaves its hook's XRecord context to the X server, which refuses new clients
-        // for a moment after; the next test needs the display, so wait (bounded) until it answers.
-        private static void XServerAnswers()
-        {
-            for (int i = 0; i < 50; i++)
-                try { using (System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) return; }
-                catch (NotSupportedException) { Thread.Sleep(100); }
-        }
-
         private string Q(string name) { return "\"" + Path.Combine(dir, name) + "\""; }
 
         [Fact]
@@ -81,7 +72,6 @@ namespace DeskZone.Tests
                     bool alive = !p.HasExited;
                     if (alive) p.Kill();
                     p.WaitForExit();
-                    XServerAnswers();
                     Assert.True(up && alive, "run " + run + ": started " + up + ", still running " + alive);
                     Assert.False(Directory.Exists(legacy));
                 }

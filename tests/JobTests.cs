@@ -24,7 +24,9 @@ namespace DeskZone.Tests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         private readonly TempPaths tp = new TempPaths();
-        private readonly App app = new App(true);
+        private readonly App app = NewApp();
+
+        private static App NewApp() { TempPaths.OpenDisplay(); return new App(true); }
         private readonly string path0 = Environment.GetEnvironmentVariable("PATH"), cwd0 = Environment.CurrentDirectory;
         private bool trialEnded;
 

@@ -26,6 +26,15 @@ namespace DeskZone.Tests
             Directory.CreateDirectory(Paths.Desktop);
         }
 
+        // System.Drawing opens its X connection once, on first use, and libxcb gives up when a
+        // signal of Mono's runtime interrupts that connect(); a few bounded tries open it for good.
+        public static void OpenDisplay()
+        {
+            for (int i = 0; i < 20; i++)
+                try { using (System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) return; }
+                catch (NotSupportedException) { System.Threading.Thread.Sleep(50); }
+        }
+
         public string File(string dir, string name, string text = "x")
         {
             Directory.CreateDirectory(dir);
