@@ -25,7 +25,7 @@ API void dz_lock(void) { pthread_once(&mu_once, mu_init); pthread_mutex_lock(&mu
 API void dz_unlock(void) { pthread_mutex_unlock(&mu); }
 
 /* ---- X ---- */
-static Display *own[4];
+static Display *own[8];
 static int nown;
 static XErrorHandler prev_handler;
 
@@ -40,7 +40,7 @@ static int on_error(Display *d, XErrorEvent *e)
 API Display *dz_open(void)
 {
     dz_lock();
-    Display *d = nown < 4 ? XOpenDisplay(NULL) : NULL;
+    Display *d = nown < 8 ? XOpenDisplay(NULL) : NULL;
     if (d) {
         own[nown++] = d;
         XErrorHandler p = XSetErrorHandler(on_error);

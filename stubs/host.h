@@ -64,4 +64,10 @@ char *dz_utf8(const WCHAR *s);
 WCHAR *dz_utf16(const char *s);
 int dz_guid_eq(const GUID *a, const char *s);   /* s: "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx" */
 int dz_guid_parse(const char *s, GUID *g);
+/* Parts of libshell32.so (shell32.c, shellmenu.c): an item's parsing name (the path, or "::{GUID}"
+ * written into buf of 64 bytes), the freedesktop trash's folder sub ("files", "info"), and what
+ * the shell was asked to show ("open: <name>", printed as explorer.exe does). */
+const char *dz_item_name(const uint8_t *it, char *buf);
+int dz_trash_dir(char *buf, size_t n, const char *sub);
+void dz_shown(const char *verb, const char *name);
 #endif

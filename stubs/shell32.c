@@ -3,7 +3,7 @@
  * (libshell32.so). ID lists are the stand-in's own: an existing path is one item (type 0x30,
  * then the UTF-8 path), "::{GUID}" is a 0x14-byte item of type 0x1F with the GUID at offset 4,
  * as the shell's root items are. Icons are plain placeholders; the recycle bin is the freedesktop
- * trash; there are no shell context menus and no property sheets here.
+ * trash; the shell's context menu is in shellmenu.c; property sheets are printed, not shown.
  */
 #define _XOPEN_SOURCE 700
 #include "host.h"
@@ -79,16 +79,21 @@ API HRESULT SHGetNameFromIDList(uint8_t *pidl, uint32_t sigdn, WCHAR **name)
     if (it[2] == ITEM_PATH) {
         s = dz_il_path(pidl);
         if (sigdn == 0 && strrchr(s, '/') && strrchr(s, '/')[1]) s = strrchr(s, '/') + 1;
-    } else if (it[2] == ITEM_GUID && sigdn != 0) {
-        GUID g;
-        memcpy(&g, it + 4, 16);
-        snprintf(buf, sizeof buf, "::{%08X-%04X-%04X-%02X%02X-%02X%02X%02X%02X%02X%02X}", g.d1, g.d2, g.d3,
-                 g.d4[0], g.d4[1], g.d4[2], g.d4[3], g.d4[4], g.d4[5], g.d4[6], g.d4[7]);
-        s = buf;
-    }
+    } else if (it[2] == ITEM_GUID && sigdn != 0) s = dz_item_name(it, buf);
     if (!s) return E_FAIL;
     *name = dz_utf16(s);
     return S_OK;
+}
+
+/* An item's parsing name: its path, or "::{GUID}" written into buf (64 bytes). */
+const char *dz_item_name(const uint8_t *it, char *buf)
+{
+    GUID g;
+    if (it[2] == ITEM_PATH) return (const char *)it + 4;
+    memcpy(&g, it + 4, 16);
+    snprintf(buf, 64, "::{%08X-%04X-%04X-%02X%02X-%02X%02X%02X%02X%02X%02X}", g.d1, g.d2, g.d3,
+             g.d4[0], g.d4[1], g.d4[2], g.d4[3], g.d4[4], g.d4[5], g.d4[6], g.d4[7]);
+    return buf;
 }
 
 /* ---- file info, execution, binding ---- */
@@ -116,14 +121,16 @@ API uintptr_t SHGetFileInfoW(const WCHAR *path, uint32_t attrs, SHFILEINFOW *fi,
     return ok;
 }
 
-API WINBOOL ShellExecuteExW(void *info) { (void)info; return 0; }
-
-API HRESULT SHBindToParent(void *pidl, const GUID *riid, void **ppv, void **last)
+/* Only the properties verb, which prints the path, as the context menu's properties verb does. */
+typedef struct { uint32_t cbSize, fMask; void *hwnd; const WCHAR *verb, *file; } SHELLEXECUTEINFOW;
+API WINBOOL ShellExecuteExW(SHELLEXECUTEINFOW *info)
 {
-    (void)pidl; (void)riid;
-    if (ppv) *ppv = NULL;
-    if (last) *last = NULL;
-    return E_NOTIMPL;
+    char *verb = info ? dz_utf8(info->verb) : NULL, *file = info ? dz_utf8(info->file) : NULL;
+    WINBOOL ok = verb && file && strcmp(verb, "properties") == 0;
+    if (ok) dz_shown("properties", file);
+    free(verb);
+    free(file);
+    return ok;
 }
 
 /* ---- recycle bin ---- */
@@ -138,16 +145,23 @@ static int bin_walk(const char *p, const struct stat *st, int flag, struct FTW *
     return 0;
 }
 
+/* The freedesktop trash's folder sub ("files", "info"). */
+int dz_trash_dir(char *buf, size_t n, const char *sub)
+{
+    const char *xdg = getenv("XDG_DATA_HOME"), *home = getenv("HOME");
+    if (xdg && *xdg) snprintf(buf, n, "%s/Trash/%s", xdg, sub);
+    else if (home) snprintf(buf, n, "%s/.local/share/Trash/%s", home, sub);
+    else return 0;
+    return 1;
+}
+
 /* Counts ~/.local/share/Trash/files (of every drive: the root argument is not used). */
 API HRESULT SHQueryRecycleBinW(const WCHAR *root, SHQUERYRBINFO *info)
 {
     (void)root;
     char dir[4096];
-    const char *xdg = getenv("XDG_DATA_HOME"), *home = getenv("HOME");
     if (!info) return E_INVALIDARG;
-    if (xdg && *xdg) snprintf(dir, sizeof dir, "%s/Trash/files", xdg);
-    else if (home) snprintf(dir, sizeof dir, "%s/.local/share/Trash/files", home);
-    else return E_FAIL;
+    if (!dz_trash_dir(dir, sizeof dir, "files")) return E_FAIL;
     dz_lock();
     bin_size = bin_items = 0;
     struct stat st;

@@ -290,15 +290,52 @@ static Window focus_now(Display *d)
     return f;
 }
 
+static void record_fg(Display *d, void *h)
+{
+    dz_lock();
+    fg = h;
+    fg_focus = focus_now(d);
+    dz_unlock();
+}
+
+/* Mono asks for a window's activation with a _NET_ACTIVE_WINDOW message to the root, which a
+ * window manager would honour. There is none here, so a thread of its own watches the root for
+ * these messages and records the window as the foreground, as SetForegroundWindow does. */
+static void *watch_main(void *arg)
+{
+    Display *w = arg, *d = dz_dpy();
+    Atom active = XInternAtom(w, "_NET_ACTIVE_WINDOW", False);
+    for (;;) {
+        XEvent e;
+        XNextEvent(w, &e);
+        if (e.type == ClientMessage && e.xclient.message_type == active) record_fg(d, (void *)e.xclient.window);
+    }
+    return NULL;
+}
+
+static void watch_once(void)
+{
+    Display *w = dz_open();
+    pthread_t t;
+    if (!w) return;
+    XSelectInput(w, DefaultRootWindow(w), SubstructureNotifyMask);
+    XSync(w, False);
+    if (pthread_create(&t, NULL, watch_main, w) == 0) pthread_detach(t);
+}
+
+static void watch(void)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    pthread_once(&once, watch_once);
+}
+
 /* Recorded; the display's input focus is not moved. */
 API WINBOOL SetForegroundWindow(void *h)
 {
     Display *d = dz_dpy();
     if (!d || !h) return 0;
-    dz_lock();
-    fg = h;
-    fg_focus = focus_now(d);
-    dz_unlock();
+    watch();
+    record_fg(d, h);
     return 1;
 }
 
@@ -308,6 +345,7 @@ API void *GetForegroundWindow(void)
 {
     Display *d = dz_dpy();
     if (!d) return NULL;
+    watch();
     dz_lock();
     Window f = focus_now(d);
     void *r = fg && f == fg_focus ? fg : NULL;
@@ -403,6 +441,7 @@ API void *SetWindowsHookExA(int id, HookProc proc, void *mod, uint32_t thread)
     (void)mod; (void)thread;
     Display *d = dz_dpy();
     if ((id != 13 && id != 14) || !proc || !d || !keymap(d)) return NULL;
+    watch();
     hook *k = malloc(sizeof *k);
     k->id = id; k->proc = proc;
     dz_lock();
@@ -436,33 +475,3 @@ API intptr_t CallNextHookEx(void *h, int code, intptr_t w, intptr_t l) { (void)h
 API uint32_t GetDoubleClickTime(void) { return 500; }
 API int GetSystemMetrics(int i) { return i == 36 || i == 37 ? 4 : 0; }   /* SM_C[XY]DOUBLECLK */
 API WINBOOL AddClipboardFormatListener(void *w) { return w != NULL; }
-
-/* ---- menus: lists of items; this host shows no popup menus, so tracking picks nothing ---- */
-typedef struct { int n; struct { uintptr_t id; uint32_t flags; } item[64]; } menu;
-
-API void *CreatePopupMenu(void) { return calloc(1, sizeof(menu)); }
-API WINBOOL DestroyMenu(void *m) { free(m); return m != NULL; }
-API int GetMenuItemCount(void *m) { return m ? ((menu *)m)->n : -1; }
-
-API WINBOOL InsertMenuW(void *hm, uint32_t pos, uint32_t flags, uintptr_t id, const WCHAR *text)
-{
-    (void)text;
-    menu *m = hm;
-    if (!m || m->n == 64) return 0;
-    int at = m->n;
-    if (flags & 0x400 /* MF_BYPOSITION */) { if (pos < (uint32_t)m->n) at = (int)pos; }
-    else {
-        for (at = 0; at < m->n && m->item[at].id != pos; at++) ;
-        if (at == m->n) return 0;
-    }
-    memmove(&m->item[at + 1], &m->item[at], (size_t)(m->n - at) * sizeof m->item[0]);
-    m->item[at].id = id; m->item[at].flags = flags;
-    m->n++;
-    return 1;
-}
-
-API int TrackPopupMenuEx(void *m, uint32_t flags, int x, int y, void *owner, void *tpm)
-{
-    (void)m; (void)flags; (void)x; (void)y; (void)owner; (void)tpm;
-    return 0;
-}

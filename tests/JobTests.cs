@@ -130,6 +130,41 @@ namespace DeskZone.Tests
 
         private static void ZoneMenu(ZoneWindow z, params string[] path) { Call(z, "ShowZoneMenu"); Pick(path); }
 
+        // 系統右鍵選單（ShellMenu）是真的彈出視窗：開著時它握住鍵盤。另一條執行緒等它開好，
+        // 再像使用者一樣按 n 次「↓」和 Enter。
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr d);
+        [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr d);
+        [DllImport("libX11.so.6")] private static extern int XGrabKeyboard(IntPtr d, IntPtr w, bool owner, int pm, int km, IntPtr time);
+        [DllImport("libX11.so.6")] private static extern int XUngrabKeyboard(IntPtr d, IntPtr time);
+        [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr d, IntPtr keysym);
+        [DllImport("libX11.so.6")] private static extern int XSync(IntPtr d, bool discard);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr d, uint keycode, bool press, IntPtr delay);
+
+        private static System.Threading.Thread ShellPick(int downs)
+        {
+            var t = new System.Threading.Thread(() =>
+            {
+                IntPtr d = XOpenDisplay(IntPtr.Zero);
+                for (int i = 0; i < 250 && XGrabKeyboard(d, XDefaultRootWindow(d), false, 1, 1, IntPtr.Zero) == 0; i++)
+                {
+                    XUngrabKeyboard(d, IntPtr.Zero);
+                    XSync(d, false);
+                    System.Threading.Thread.Sleep(20);
+                }
+                for (int i = 0; i <= downs; i++)
+                {
+                    uint k = XKeysymToKeycode(d, (IntPtr)(i < downs ? 0xFF54 /* Down */ : 0xFF0D /* Return */));
+                    XTestFakeKeyEvent(d, k, true, IntPtr.Zero);
+                    XTestFakeKeyEvent(d, k, false, IntPtr.Zero);
+                }
+                XSync(d, false);
+                XCloseDisplay(d);
+            });
+            t.Start();
+            return t;
+        }
+
         private static bool Shown(ZoneWindow z) { return Native.IsWindowVisible(z.Handle); }
 
         // 試用期用正規的方式結束：登錄裡的第一次執行日期在 40 天前
@@ -474,28 +509,37 @@ namespace DeskZone.Tests
         [Fact]
         public void J21_DeleteMoveBackAndDissolve()
         {
-            ZoneWindow z = Zone("甲", 100, 100, 400, 300, "a.txt", "b.txt", "c.txt");
-            string dir = Paths.ZoneDir(z.Cfg);
+            ZoneWindow z = Zone("甲", 100, 100, 400, 300, "a.txt", "b.txt", "c.txt", "d.txt");
+            string dir = Paths.ZoneDir(z.Cfg), trash = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash", "files");
             Click(z, Cell(z, 0));
             using (new Answers(DialogResult.Yes)) z.KeyAction(ZoneWindow.KeyDelete);
-            Assert.True(!File.Exists(Path.Combine(dir, "a.txt")) && z.ItemCount == 2);
+            Assert.True(!File.Exists(Path.Combine(dir, "a.txt")) && z.ItemCount == 3);
+            // 系統選單：移回桌面、分隔線、開啟、重新命名、刪除、內容
+            ShellPick(1);
             Call(z, "ShowItemMenu", 0);
-            Pick("移回桌面");
-            Assert.True(File.Exists(Path.Combine(Paths.Desktop, "b.txt")) && z.ItemCount == 1);
+            Assert.True(File.Exists(Path.Combine(Paths.Desktop, "b.txt")) && z.ItemCount == 2);
+            ShellPick(4);
+            Call(z, "ShowItemMenu", 0);
+            Assert.True(Until(() => z.ItemCount == 1, 3000) && File.Exists(Path.Combine(trash, "c.txt")) && !File.Exists(Path.Combine(dir, "c.txt")));
             using (new Answers(DialogResult.Yes)) ZoneMenu(z, "解散這個區域");
-            Assert.True(File.Exists(Path.Combine(Paths.Desktop, "c.txt")) && !Directory.Exists(dir) && app.Cfg.zones.Count == 0);
+            Assert.True(File.Exists(Path.Combine(Paths.Desktop, "d.txt")) && !Directory.Exists(dir) && app.Cfg.zones.Count == 0);
         }
 
         [Fact]
-        public void J22_ItemMenuFallsBackToTheProgramsOwn()
+        public void J22_ItemMenuIsTheShellsElseTheProgramsOwn()
         {
             string log = RecordExplorer();
             ZoneWindow z = Zone("甲", 100, 100, 400, 300, "a.txt");
+            string a = Path.Combine(Paths.ZoneDir(z.Cfg), "a.txt");
+            int vt = ShellMenu.CountItems(true, a), plain = ShellMenu.CountItems(false, a);
+            Assert.True(plain > 4 && vt - plain == 2, plain + " / " + vt);
+            Assert.True(ShellMenu.CountItems(false, "::{645FF040-5081-101B-9F08-00AA002F954E}") > 3);
+            // 檔案已經不在：系統選單組不出來，改開程式自己的選單
+            File.Delete(a);
+            Assert.Equal(ShellMenu.Failed, ShellMenu.CountItems(false, a));
             Call(z, "ShowItemMenu", 0);
             Pick("開啟檔案位置");
             Assert.True(Until(() => Read(log).Contains("/select,") && Read(log).Contains("a.txt"), 5000));
-            using (new Answers("b.txt")) { Call(z, "ShowItemMenu", 0); Pick("重新命名"); }
-            Assert.True(File.Exists(Path.Combine(Paths.ZoneDir(z.Cfg), "b.txt")));
         }
 
         [Fact]
