@@ -3,7 +3,8 @@
  * (libuser32.so). A window handle is Mono's X client window of the control; its parent is the
  * top-level X window. Windows are moved, shown and drawn on the X display; the low-level
  * keyboard and mouse hooks are fed from the display through XRecord on a thread of their own;
- * key states come from XQueryKeymap. There is no Explorer desktop here, so FindWindow finds none.
+ * key states come from XQueryKeymap; the foreground also follows the windows Mono activates. There
+ * is no Explorer desktop here, so FindWindow finds none. Popup menus are in menu.c.
  */
 #include "host.h"
 #include <X11/XKBlib.h>
