@@ -1216,9 +1216,28 @@ namespace DeskZone
             return it;
         }
 
+        /// <summary>
+        /// Disposes the items of a menu that is rebuilt, with their drop-downs and the bold fonts
+        /// set on them; each item leaves the menu as it is disposed.
+        /// </summary>
+        private static void DisposeItems(ToolStripItemCollection items)
+        {
+            ToolStripItem[] old = new ToolStripItem[items.Count];
+            items.CopyTo(old, 0);
+            foreach (ToolStripItem it in old)
+            {
+                ToolStripMenuItem sub = it as ToolStripMenuItem;
+                if (sub != null && sub.HasDropDownItems) { DisposeItems(sub.DropDownItems); sub.DropDown.Dispose(); }
+                if (it.Font.Bold) it.Font.Dispose();
+                it.Dispose();
+            }
+        }
+
         private void FillTrayMenu(ContextMenuStrip m)
         {
-            // Old items are cleared before rebuilding, because this runs on every open.
+            // Old items are disposed and cleared before rebuilding, because this runs on every
+            // open.
+            DisposeItems(m.Items);
             m.Items.Clear();
             if (Lic != null)
             {

@@ -59,7 +59,16 @@ namespace DeskZone {
                 catch { }
                 // A failed load caches null, so later Gets for that key return null from the cache
                 // and are never queued again.
-                lock (gate) { cache[r.key] = bmp; pending.Remove(r.key); }
+                // A file's entries from earlier write times are dropped and disposed, so a file
+                // that is rewritten keeps one bitmap per size; keys of system items are left alone.
+                string stem = r.path.ToLowerInvariant() + "|" + r.size + "|";
+                lock (gate)
+                {
+                    if (r.key.StartsWith(stem, StringComparison.Ordinal))
+                        foreach (string k in new List<string>(cache.Keys))
+                            if (k != r.key && k.StartsWith(stem, StringComparison.Ordinal)) { if (cache[k] != null) cache[k].Dispose(); cache.Remove(k); }
+                    cache[r.key] = bmp; pending.Remove(r.key);
+                }
                 // done runs outside the lock, and its exceptions are swallowed so the worker keeps
                 // running.
                 try { r.done(); } catch { }

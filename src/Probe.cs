@@ -29,6 +29,7 @@ namespace DeskZone
             string tmp = Path.Combine(Path.GetTempPath(), "DeskZoneProbe_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             // Starts at failure so that a throw before the final verdict still reports 1.
             int code = 1;
+            App app = null;
             try
             {
                 // Redirects every app path into the temp folder before the App is created, so the
@@ -47,7 +48,7 @@ namespace DeskZone
                 string sysDir = Environment.SystemDirectory;
                 Shell.CreateLink(Path.Combine(folder, "記事本.lnk"), Path.Combine(sysDir, "notepad.exe"));
                 Shell.CreateLink(Path.Combine(folder, "名稱很長很長很長很長很長的小算盤捷徑.lnk"), Path.Combine(sysDir, "calc.exe"));
-                var app = new App(true);
+                app = new App(true);
 
                 Rectangle wa = Screen.PrimaryScreen.WorkingArea;
                 var z = new ZoneCfg();
@@ -439,6 +440,9 @@ namespace DeskZone
             {
                 sb.AppendLine("EXCEPTION: " + ex);
                 code = 1;
+                // A failed check still shuts the app down, so its windows and watchers let go of
+                // the temp folder before it is deleted.
+                if (app != null) try { app.ExitNow(); } catch { }
             }
             finally
             {

@@ -600,13 +600,16 @@ namespace DeskZone
             List<string> entries = new List<string>();
             try
             {
-                // Creating the folder first makes an empty zone a normal case; any IO failure
-                // leaves whatever entries were collected so far.
+                // Creating the folder first makes an empty zone a normal case; a failure to list
+                // the folder leaves whatever entries were collected so far.
                 Directory.CreateDirectory(dir);
                 foreach (string e in Directory.GetFileSystemEntries(dir))
                 {
                     // 隱藏＋系統檔（像 desktop.ini）不是圖示
-                    FileAttributes a = File.GetAttributes(e);
+                    // An entry deleted or locked meanwhile is still listed, so the saved order
+                    // keeps every item; a deleted one drops out on the reload its deletion queues.
+                    FileAttributes a = 0;
+                    try { a = File.GetAttributes(e); } catch { }
                     // Only entries that are both hidden and system are skipped; a file that is
                     // only hidden is still listed.
                     if ((a & FileAttributes.Hidden) != 0 && (a & FileAttributes.System) != 0) continue;
@@ -1936,10 +1939,9 @@ namespace DeskZone
             catch (Exception ex) { app.Notify("讀不到剪貼簿：" + ex.Message); return; }
             if (files == null || files.Length == 0) return;
 
-            // Pasting does the real work; for a cut the clipboard and the app's cut record are
-            // cleared afterwards so it cannot be pasted twice.
-            PasteFiles(files, cut);
-            if (cut)
+            // Pasting does the real work; for a cut that pasted something the clipboard and the
+            // app's cut record are cleared afterwards so it cannot be pasted twice.
+            if (PasteFiles(files, cut) > 0 && cut)
             {
                 // 剪下只能貼一次
                 try { Clipboard.Clear(); } catch { }
@@ -1947,10 +1949,13 @@ namespace DeskZone
             }
         }
 
-        public void PasteFiles(string[] files, bool cut)
+        /// <summary>
+        /// Returns how many items were pasted.
+        /// </summary>
+        public int PasteFiles(string[] files, bool cut)
         {
             // A locked app refuses the paste.
-            if (app.GuardLocked()) return;
+            if (app.GuardLocked()) return 0;
             string dir = Paths.ZoneDir(Cfg);
             List<string> order = new List<string>(Cfg.order);
             List<string> problems = new List<string>();
@@ -1984,6 +1989,7 @@ namespace DeskZone
             if (problems.Count > 0) app.Notify("有 " + problems.Count + " 個貼不進來\n" + problems[0]);
             else ShowOsd("已貼上 " + made.Count + " 個");
             Render();
+            return made.Count;
         }
 
         public int ItemCount { get { return items.Count; } } // 測試用：拖放後裡面有幾項
@@ -2235,19 +2241,22 @@ namespace DeskZone
 
         private void ShowSimpleItemMenu(int idx)
         {
+            // The item is looked up again by path when an entry is clicked, because the list may
+            // reload while the menu is open.
+            string path = items[idx].path;
             ContextMenuStrip m = new ContextMenuStrip();
-            ToolStripMenuItem open = Mi("開啟", delegate(object s, EventArgs e) { OpenItem(idx); });
+            ToolStripMenuItem open = Mi("開啟", delegate(object s, EventArgs e) { OpenItem(IndexOfPath(path)); });
             open.Font = new Font(open.Font, FontStyle.Bold);
             m.Items.Add(open);
             m.Items.Add(Mi("開啟檔案位置", delegate(object s, EventArgs e)
-            { try { Shell.OpenLocation(items[idx].path); } catch (Exception ex) { app.Notify(ex.Message); } }));
+            { try { Shell.OpenLocation(path); } catch (Exception ex) { app.Notify(ex.Message); } }));
             m.Items.Add(new ToolStripSeparator());
-            m.Items.Add(Mi("重新命名", delegate(object s, EventArgs e) { RenameItem(idx); }));
-            m.Items.Add(Mi("移回桌面", delegate(object s, EventArgs e) { MoveItemToDesktop(idx); }));
-            m.Items.Add(Mi("刪除（丟到資源回收筒）", delegate(object s, EventArgs e) { DeleteItem(idx); }));
+            m.Items.Add(Mi("重新命名", delegate(object s, EventArgs e) { RenameItem(IndexOfPath(path)); }));
+            m.Items.Add(Mi("移回桌面", delegate(object s, EventArgs e) { MoveItemToDesktop(IndexOfPath(path)); }));
+            m.Items.Add(Mi("刪除（丟到資源回收筒）", delegate(object s, EventArgs e) { DeleteItem(IndexOfPath(path)); }));
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add(Mi("內容", delegate(object s, EventArgs e)
-            { try { Shell.Properties(items[idx].path); } catch (Exception ex) { app.Notify(ex.Message); } }));
+            { try { Shell.Properties(path); } catch (Exception ex) { app.Notify(ex.Message); } }));
             app.ShowMenu(m);
         }
 
