@@ -2246,7 +2246,9 @@ namespace DeskZone
             string path = items[idx].path;
             ContextMenuStrip m = new ContextMenuStrip();
             ToolStripMenuItem open = Mi("開啟", delegate(object s, EventArgs e) { OpenItem(IndexOfPath(path)); });
-            open.Font = new Font(open.Font, FontStyle.Bold);
+            Font bold = new Font(open.Font, FontStyle.Bold);
+            open.Font = bold;
+            m.Disposed += delegate { bold.Dispose(); };
             m.Items.Add(open);
             m.Items.Add(Mi("開啟檔案位置", delegate(object s, EventArgs e)
             { try { Shell.OpenLocation(path); } catch (Exception ex) { app.Notify(ex.Message); } }));
