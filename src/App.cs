@@ -213,7 +213,7 @@ namespace DeskZone
             helper = new HelperForm(this);
             // Reading Handle forces the helper window to be created now. BeginInvoke, the
             // clipboard listener and the bin watch all need a real handle.
-            IntPtr _h = helper.Handle;
+            _ = helper.Handle;
 
             // 集中送往磁碟而不是每改一個數字就寫一次
             saveTimer = new System.Windows.Forms.Timer(); saveTimer.Interval = 1000;
@@ -771,20 +771,21 @@ namespace DeskZone
                                 // the key is down right now.
                                 bool ctrl = Native.GetAsyncKeyState(Native.VK_CONTROL) < 0;
                                 int act = 0;
-                                if (vk == Native.VK_F2) act = 2;
-                                else if (vk == Native.VK_DELETE) act = 1;
-                                else if (vk == Native.VK_ESCAPE) act = 5;
-                                else if (vk == 13) act = 3;   // Enter
-                                else if (vk == 0x41 && ctrl) act = 4;                              // Ctrl+A
-                                else if (vk == 0x43 && ctrl) act = 6;                              // Ctrl+C
-                                else if (vk == 0x58 && ctrl) act = 7;                              // Ctrl+X
-                                else if (vk == 0x56 && ctrl) act = 8;                              // Ctrl+V
-                                else if (vk == Native.VK_LEFT && ctrl && Ops.TabsOf(Cfg, az.Cfg).Count > 1) act = 9;   // Ctrl+←
-                                else if (vk == Native.VK_RIGHT && ctrl && Ops.TabsOf(Cfg, az.Cfg).Count > 1) act = 10; // Ctrl+→
-                                // Codes 4, 8, 9 and 10 work without a selection. The others need
-                                // selected items; otherwise the key passes through untouched, and
-                                // so does any key that maps to no code.
-                                if (act != 0 && (act == 4 || act == 8 || act == 9 || act == 10 || az.SelectedCount > 0))
+                                if (vk == Native.VK_F2) act = ZoneWindow.KeyRename;
+                                else if (vk == Native.VK_DELETE) act = ZoneWindow.KeyDelete;
+                                else if (vk == Native.VK_ESCAPE) act = ZoneWindow.KeyClear;
+                                else if (vk == 13) act = ZoneWindow.KeyOpen;   // Enter
+                                else if (vk == 0x41 && ctrl) act = ZoneWindow.KeySelectAll;        // Ctrl+A
+                                else if (vk == 0x43 && ctrl) act = ZoneWindow.KeyCopy;             // Ctrl+C
+                                else if (vk == 0x58 && ctrl) act = ZoneWindow.KeyCut;              // Ctrl+X
+                                else if (vk == 0x56 && ctrl) act = ZoneWindow.KeyPaste;            // Ctrl+V
+                                else if (vk == Native.VK_LEFT && ctrl && Ops.TabsOf(Cfg, az.Cfg).Count > 1) act = ZoneWindow.KeyTabLeft;    // Ctrl+←
+                                else if (vk == Native.VK_RIGHT && ctrl && Ops.TabsOf(Cfg, az.Cfg).Count > 1) act = ZoneWindow.KeyTabRight; // Ctrl+→
+                                // Select-all, paste and the tab moves work without a selection.
+                                // The others need selected items; otherwise the key passes through
+                                // untouched, and so does any key that maps to no code.
+                                if (act != 0 && (act == ZoneWindow.KeySelectAll || act == ZoneWindow.KeyPaste
+                                    || act == ZoneWindow.KeyTabLeft || act == ZoneWindow.KeyTabRight || az.SelectedCount > 0))
                                 {
                                     helper.BeginInvoke((MethodInvoker)(() => { if (!az.IsDisposed) az.KeyAction(act); }));
                                     return new IntPtr(1);
@@ -1578,7 +1579,7 @@ namespace DeskZone
             }
             // At a Scale of 1.5 the allowed gap is round(6) = 6 px and the tolerance is ceil(3) =
             // 3 px.
-            int gap = (int)Math.Round(4f * Scale);
+            int gap = (int)Math.Round(ZoneWindow.SnapGap * Scale);
             var result = new List<ZoneWindow>();
             foreach (int i in Ops.AttachedBelow(rects, 0, gap, (int)Math.Ceiling(2f * Scale)))
                 result.Add(cand[i]);
