@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -1021,11 +1020,11 @@ namespace DeskZone
                                 g.FillPath(ib, bp);
                         }
                         // 文字陰影：淺色底上比較看得清楚
-                        RectangleF lr2 = new RectangleF(cell.X + S(2), iconY + IconPx + S(4), cell.Width - S(4), LabelH);
+                        RectangleF lr = new RectangleF(cell.X + S(2), iconY + IconPx + S(4), cell.Width - S(4), LabelH);
                         // The shadow is shifted by at least a pixel and drawn under the label when
                         // the theme asks for it or in bare mode.
-                        if (theme.shadow || bare) { RectangleF sr = lr2; sr.Offset(Math.Max(1f, app.Scale), Math.Max(1f, app.Scale)); g.DrawString(it.label, f, shadow, sr, fmt); }
-                        g.DrawString(it.label, f, textBrush, lr2, fmt);
+                        if (theme.shadow || bare) { RectangleF sr = lr; sr.Offset(Math.Max(1f, app.Scale), Math.Max(1f, app.Scale)); g.DrawString(it.label, f, shadow, sr, fmt); }
+                        g.DrawString(it.label, f, textBrush, lr, fmt);
                     }
 
                     // 拖放插入線
@@ -1652,18 +1651,15 @@ namespace DeskZone
         private void BeginItemDrag()
         {
             DataObject data = new DataObject();
-            StringCollection files = new StringCollection();
             // Dragged paths come in display order.
-            foreach (string p in SelectedPaths()) files.Add(p);
+            List<string> files = SelectedPaths();
             if (files.Count == 0) return; // 沒有東西可拖就不開始
             // Each path is reported to the app before the drag, so files dropped on the desktop
             // are treated as sent by this program.
             foreach (string p in files) app.NoteOut(p); // 拖出去當作自己發的，免得桌面又收回來
             // FileDrop is set as a string[] (what SetFileDropList stores on Windows; Mono's stores
             // the StringCollection itself, which the GetData(FileDrop) as string[] readers miss).
-            string[] list = new string[files.Count];
-            files.CopyTo(list, 0);
-            data.SetData(DataFormats.FileDrop, list);
+            data.SetData(DataFormats.FileDrop, files.ToArray());
             // The zone id is included so the drop target can tell which zone the drag came from.
             data.SetData(DragTag, Cfg.id);
             // Copy, move and link are all offered; the target picks the effect.
@@ -2188,17 +2184,17 @@ namespace DeskZone
             try
             {
                 try { r = ShellMenu.Show(ctxPaths, Paths.ZoneDir(Cfg), Cursor.Position, app.MenuOwner(), detachText, virt != null, webCheck, out rename, out removeLink); }
-                catch (Exception ex) { Program.LogError(ex); r = -1; rename = false; removeLink = false; }
+                catch (Exception ex) { Program.LogError(ex); r = ShellMenu.Failed; rename = false; removeLink = false; }
             }
             finally { app.MenuActive = false; menuHere = false; }
             // The zone can be removed while the menu is open.
             if (IsDisposed) return;
-            // -1 falls back to the plain WinForms menu.
-            if (r == -1) { ShowSimpleItemMenu(idx); return; }
+            // A failed shell menu falls back to the plain WinForms menu.
+            if (r == ShellMenu.Failed) { ShowSimpleItemMenu(idx); return; }
             if (Shell.IsBin(virt))
                 app.QueryBinSoon(); // 筒裡可能剛清空或加了東西：馬上查一次
-            if (r == 0) return;
-            if (r == 4)
+            if (r == ShellMenu.Nothing) return;
+            if (r == ShellMenu.VirusTotal)
             {
                 string target = realTarget;
                 if (string.IsNullOrEmpty(target)) { app.Notify("找不到可以檢查的實體檔案"); return; }
@@ -2212,17 +2208,16 @@ namespace DeskZone
                 return;
             }
             // For a system item, detaching deletes only the shortcut file in the zone.
-            if (virt != null && (r == 1 || removeLink))
+            if (virt != null && (r == ShellMenu.TopItem || removeLink))
             {
                 try { File.Delete(path); } catch (Exception ex) { app.Notify("拿不掉：" + ex.Message); }
                 Reload();
                 return;
             }
-            int idx0 = -1;
             // The clicked item is looked up again by path, because the list may have reloaded
             // while the menu was open.
-            for (int i = 0; i < items.Count; i++) if (string.Equals(items[i].path, path, StringComparison.OrdinalIgnoreCase)) idx0 = i;
-            if (r == 1 && multi)
+            int idx0 = IndexOfPath(path);
+            if (r == ShellMenu.TopItem && multi)
             {
                 // 群選時「移回桌面」對每一個選到的項目都做
                 List<string> problems = new List<string>();
@@ -2234,7 +2229,7 @@ namespace DeskZone
                 if (problems.Count > 0) app.Notify("有 " + problems.Count + " 個移不回桌面\n" + problems[0]);
                 Reload();
             }
-            else if (idx0 >= 0 && r == 1) MoveItemToDesktop(idx0);
+            else if (idx0 >= 0 && r == ShellMenu.TopItem) MoveItemToDesktop(idx0);
             else if (idx0 >= 0 && rename) RenameItem(idx0);
             else QueueReload();
         }
@@ -2450,9 +2445,9 @@ namespace DeskZone
                 }
                 pageM.DropDownItems.Add(new ToolStripSeparator());
                 // Page -1 means the zone shows on every page.
-                ToolStripMenuItem allPages2 = Mi("每一頁都顯示", delegate(object s, EventArgs e) { app.MoveZoneToPage(this, -1); });
-                allPages2.Checked = Cfg.page < 0;
-                pageM.DropDownItems.Add(allPages2);
+                ToolStripMenuItem allPages = Mi("每一頁都顯示", delegate(object s, EventArgs e) { app.MoveZoneToPage(this, -1); });
+                allPages.Checked = Cfg.page < 0;
+                pageM.DropDownItems.Add(allPages);
                 m.Items.Add(pageM);
             }
             m.Items.Add(new ToolStripSeparator());
@@ -2501,9 +2496,9 @@ namespace DeskZone
                 isz.DropDownItems.Add(it);
             }
             isz.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem hint0 = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl＋Alt 加 數字鍵盤的 ＋ 或 －");
-            hint0.Enabled = false;
-            isz.DropDownItems.Add(hint0);
+            ToolStripMenuItem iconHint = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl＋Alt 加 數字鍵盤的 ＋ 或 －");
+            iconHint.Enabled = false;
+            isz.DropDownItems.Add(iconHint);
             m.Items.Add(isz);
 
             ToolStripMenuItem tsz = new ToolStripMenuItem("標題文字大小（目前 " + TitleSize + "）");
@@ -2514,9 +2509,9 @@ namespace DeskZone
             tsz.DropDownItems.Add(tsmall);
             tsz.DropDownItems.Add(Mi("還原預設（" + TitleDefault + "）", delegate(object s, EventArgs e) { SetTitleSize(TitleDefault); }));
             tsz.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem hint = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl＋Shift 加 數字鍵盤的 ＋ 或 －");
-            hint.Enabled = false;
-            tsz.DropDownItems.Add(hint);
+            ToolStripMenuItem titleHint = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl＋Shift 加 數字鍵盤的 ＋ 或 －");
+            titleHint.Enabled = false;
+            tsz.DropDownItems.Add(titleHint);
             m.Items.Add(tsz);
 
             ToolStripMenuItem fsz = new ToolStripMenuItem("文字大小（目前 " + FontSize + "）");
@@ -2527,9 +2522,9 @@ namespace DeskZone
             fsz.DropDownItems.Add(small);
             fsz.DropDownItems.Add(Mi("還原預設（" + FontDefault + "）", delegate(object s, EventArgs e) { SetFontSize(FontDefault); }));
             fsz.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem hint2 = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl 加 數字鍵盤的 ＋ 或 －");
-            hint2.Enabled = false;
-            fsz.DropDownItems.Add(hint2);
+            ToolStripMenuItem fontHint = new ToolStripMenuItem("快速鍵：游標放在區域上，按 Ctrl 加 數字鍵盤的 ＋ 或 －");
+            fontHint.Enabled = false;
+            fsz.DropDownItems.Add(fontHint);
             m.Items.Add(fsz);
 
             ToolStripMenuItem hz = new ToolStripMenuItem("底色濃淡");
@@ -2571,8 +2566,9 @@ namespace DeskZone
             m.Items.Add(collect);
 
             // Locking only toggles the flag; EdgeAt and OnMouseDown read it.
-            m.Items.Add(Mi("鎖定位置與大小", delegate(object s, EventArgs e) { Cfg.locked = !Cfg.locked; Render(); app.Save(); }) );
-            ((ToolStripMenuItem)m.Items[m.Items.Count - 1]).Checked = Cfg.locked;
+            ToolStripMenuItem lockIt = Mi("鎖定位置與大小", delegate(object s, EventArgs e) { Cfg.locked = !Cfg.locked; Render(); app.Save(); });
+            lockIt.Checked = Cfg.locked;
+            m.Items.Add(lockIt);
 
             ToolStripMenuItem col = Mi("收合成標題列", delegate(object s, EventArgs e) { SetCollapsed(!Cfg.collapsed); app.Save(); });
             col.Checked = Cfg.collapsed;
