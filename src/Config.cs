@@ -200,7 +200,7 @@ public static class LayoutBackup {
 
     public static List<string> List() {
         List<string> l = new List<string>();
-        try { l.AddRange(Directory.GetFiles(Paths.ConfigDir, "brinolia-桌面整理_版面備份_*.json")); } catch {}
+        try { l.AddRange(Directory.GetFiles(Paths.ConfigDir, Prefix + "*.json")); } catch {}
         // Descending ordinal order on file names puts the newest stamp first. If the folder cannot
         // be read, the list is empty.
         l.Sort(delegate(string a, string b) { return string.CompareOrdinal(Path.GetFileName(b), Path.GetFileName(a)); });

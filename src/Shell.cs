@@ -83,7 +83,7 @@ namespace DeskZone
                 var t = Type.GetTypeFromProgID("WScript.Shell");
                 object shell = Activator.CreateInstance(t);
                 object sc = ((dynamic)shell).CreateShortcut(lnk);
-                string target = ((string)((dynamic)sc).TargetPath);
+                string target = (string)((dynamic)sc).TargetPath;
                 Marshal.FinalReleaseComObject(sc);
                 Marshal.FinalReleaseComObject(shell);
                 return target;
@@ -245,9 +245,9 @@ namespace DeskZone
         {
             // The loop does not stop at the first hit, so every PIDL in the list is still freed.
             bool any = false;
-            foreach (IntPtr hx in AbsolutePidls(cida))
-                try { if (RegItemName(hx) != null) any = true; } catch { }
-                finally { Marshal.FreeCoTaskMem(hx); }
+            foreach (IntPtr pidl in AbsolutePidls(cida))
+                try { if (RegItemName(pidl) != null) any = true; } catch { }
+                finally { Marshal.FreeCoTaskMem(pidl); }
             return any;
         }
         // 由剖析名稱建單一項目的 CIDA：cidl=1，父項目偏移 12（空 PIDL），子項目偏移 14（完整 PIDL）。
@@ -520,7 +520,7 @@ namespace DeskZone
         public static readonly string[][] SystemItems = new string[][]
         {
             new string[] { "本機", "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}" },
-            new string[] { "資源回收筒", "::{645FF040-5081-101B-9F08-00AA002F954E}" },
+            new string[] { "資源回收筒", RecycleBin },
             new string[] { "網路", "::{F02C1A0D-BE21-4350-88B0-7367FC96EF3C}" },
             new string[] { "控制台", "::{26EE0668-A00A-44D7-9371-BEB064C98683}" },
             new string[] { "使用者的檔案", "::{59031A47-3F72-44A7-89C5-5595FE6B30EE}" }
