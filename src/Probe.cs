@@ -193,22 +193,22 @@ namespace DeskZone
                     zw.SetCollapsed(true);
                     // Measures the collapsed height at title size 12 first. A larger title should
                     // make the collapsed bar taller, which gives a size-independent test.
-                    int colBefore2; using (var b0 = zw.RenderBitmap()) colBefore2 = b0.Height;
+                    int colBefore; using (var b0 = zw.RenderBitmap()) colBefore = b0.Height;
                     zw.SetCollapsed(false);
                     zw.SetTitleSize(22);
                     using (var bmpT = zw.RenderBitmap()) bmpT.Save(Path.ChangeExtension(pngFile, null) + "_title.png", System.Drawing.Imaging.ImageFormat.Png);
                     zw.SetCollapsed(true);
-                    int colAfter2; using (var a0 = zw.RenderBitmap()) colAfter2 = a0.Height;
+                    int colAfter; using (var a0 = zw.RenderBitmap()) colAfter = a0.Height;
                     zw.SetCollapsed(false);
                     zw.SetTitleSize(999);
                     // The title clamps mirror the font ones, 28 and 9, and are read through
                     // TitleSizeNow.
-                    bool titleOk = colAfter2 > colBefore2 && zw.TitleSizeNow == 28 && zw.RenderOk;
+                    bool titleOk = colAfter > colBefore && zw.TitleSizeNow == 28 && zw.RenderOk;
                     zw.SetTitleSize(-5);
                     titleOk = titleOk && zw.TitleSizeNow == 9;
                     // Restores a mid-range title size so that later snapshots are comparable.
                     zw.SetTitleSize(13);
-                    sb.AppendLine("title size  = " + titleOk + "（收合高度 " + colBefore2 + " → " + colAfter2 + "）");
+                    sb.AppendLine("title size  = " + titleOk + "（收合高度 " + colBefore + " → " + colAfter + "）");
                     fontOk = fontOk && titleOk;
 
                     zw.SetFontSize(12);
@@ -233,13 +233,13 @@ namespace DeskZone
                     bool multiOk = zw.SelectedCount == zw.ItemCount && zw.ItemCount >= 3;
                     zw.ApplyBand(new Point(0, 0), new Point(1, 1), false);
                     multiOk = multiOk && zw.SelectedCount == 0;
-                    // The check expects key action 4 to select every item and key action 5 to
-                    // clear the selection. After key action 1, only the item count is checked.
-                    zw.KeyAction(4);
+                    // The check expects select-all to select every item and clear to empty the
+                    // selection. After delete, only the item count is checked.
+                    zw.KeyAction(ZoneWindow.KeySelectAll);
                     multiOk = multiOk && zw.SelectedCount == zw.ItemCount;
-                    zw.KeyAction(5);
+                    zw.KeyAction(ZoneWindow.KeyClear);
                     multiOk = multiOk && zw.SelectedCount == 0;
-                    zw.KeyAction(1);
+                    zw.KeyAction(ZoneWindow.KeyDelete);
                     multiOk = multiOk && zw.ItemCount >= 3;
                     string bulkA = z.order[z.order.Count - 2];
                     string bulkB = z.order[z.order.Count - 1];
@@ -259,7 +259,7 @@ namespace DeskZone
                     w2.h = (int)(120 * app.Scale);
                     // Places the second panel exactly 4 scaled pixels below the first, the gap the
                     // stacking rule keeps.
-                    w2.y = z.y + z.h + (int)Math.Round(4 * app.Scale);
+                    w2.y = z.y + z.h + (int)Math.Round(ZoneWindow.SnapGap * app.Scale);
                     ZoneWindow zw2 = app.AddZoneForProbe(w2);
                     int yUnder = w2.y, hFull = z.h;
                     zw.SetCollapsed(true);
@@ -267,7 +267,7 @@ namespace DeskZone
                     // the upper panel's full height and keep the 4-pixel gap under its collapsed
                     // bottom. Expanding it should restore the original y.
                     int slide = yUnder - w2.y;
-                    bool stackOk = slide > hFull / 2 && w2.y == zw.ScreenRect.Bottom + (int)Math.Round(4 * app.Scale);
+                    bool stackOk = slide > hFull / 2 && w2.y == zw.ScreenRect.Bottom + (int)Math.Round(ZoneWindow.SnapGap * app.Scale);
                     zw.SetCollapsed(false);
                     stackOk = stackOk && w2.y == yUnder;
                     // A locked lower panel must stay where it is when the panel above collapses.
@@ -373,13 +373,13 @@ namespace DeskZone
                     {
                         WallBlur.Swap(map, screen);
                         app.Cfg.blur = true;
-                        string b1 = z.body, a1 = z.accent;
-                        int t1 = z.alpha;
+                        string savedBody = z.body, savedAccent = z.accent;
+                        int savedAlpha = z.alpha;
                         z.body = ""; z.accent = ""; z.color = "ink"; z.alpha = 150;
                         using (var bmpB = zw.RenderBitmap()) bmpB.Save(Path.ChangeExtension(pngFile, null) + "_blur.png", System.Drawing.Imaging.ImageFormat.Png);
                         z.alpha = 80;
                         using (var bmpC = zw.RenderBitmap()) bmpC.Save(Path.ChangeExtension(pngFile, null) + "_blur_light.png", System.Drawing.Imaging.ImageFormat.Png);
-                        z.body = b1; z.accent = a1; z.alpha = t1;
+                        z.body = savedBody; z.accent = savedAccent; z.alpha = savedAlpha;
                         app.Cfg.blur = false;
                         WallBlur.Clear();
                     }
@@ -432,7 +432,7 @@ namespace DeskZone
                     // Every recorded check must pass. After that, the window's render state and
                     // its child/parent status decide between 0 and 2.
                     code = (dropped && reordered && colOk && fontOk && iconOk && multiOk && autoOk && stackOk && tabsOk)
-                        ? (zw.RenderOk && zw.IsChild && parented == true ? 0 : (zw.RenderOk ? 2 : 1)) : 1;
+                        ? (zw.RenderOk && zw.IsChild && parented ? 0 : (zw.RenderOk ? 2 : 1)) : 1;
                 }
                 app.ExitNow();
             }

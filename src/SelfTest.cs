@@ -32,7 +32,6 @@ namespace DeskZone
         /// value makes Run return 1.
         /// </summary>
         static int fail;
-        static Predicate<string> dw;
 
         /// <summary>
         /// Records one result line and never throws on a failure, so one broken check does not stop
@@ -392,9 +391,9 @@ namespace DeskZone
 
                 string lnk0 = Path.Combine(dd, "記事本.lnk");
                 Shell.CreateLink(lnk0, Path.Combine(Environment.SystemDirectory, "notepad.exe"));
-                // The parsing-name string here is the one the code labels 資源回收筒. It is reused
-                // below for icons, menus and drag lists.
-                string binLink = Shell.CreateSystemLink(dd, "::{645FF040-5081-101B-9F08-00AA002F954E}", "資源回收筒");
+                // Shell.RecycleBin, the parsing name of 資源回收筒, is reused below for icons,
+                // menus and drag lists.
+                string binLink = Shell.CreateSystemLink(dd, Shell.RecycleBin, "資源回收筒");
                 // VirtualTargetOf must return the shell target for links made by CreateSystemLink.
                 // An ordinary link to notepad and a plain text file must both give null.
                 Check(Shell.IsBin(Shell.VirtualTargetOf(binLink))
@@ -404,9 +403,9 @@ namespace DeskZone
 
                 // LoadIcon is given the parsing name directly instead of a file path. BinState
                 // must be nonzero, and the menu for that item must have more than 3 entries.
-                using (Bitmap binIco = Shell.LoadIcon("::{645FF040-5081-101B-9F08-00AA002F954E}", 48))
+                using (Bitmap binIco = Shell.LoadIcon(Shell.RecycleBin, 48))
                     Check(binIco != null && binIco.Width == 48 && Shell.BinState() != 0
-                        && ShellMenu.CountItems(false, new[] { "::{645FF040-5081-101B-9F08-00AA002F954E}" }) > 3,
+                        && ShellMenu.CountItems(false, new[] { Shell.RecycleBin }) > 3,
                         "資源回收筒本尊：圖示要得到、滿／空問得到、右鍵選單組得出來");
 
                 // ---------- 建捷徑：程式、文件、資料夾 ----------
@@ -451,7 +450,7 @@ namespace DeskZone
                 // 確認認得出來，而且不會把一般檔案與資料夾誤認。
                 string usersItem = Shell.SystemItems[4][1];
                 Check(Shell.IdListHasVirtual(Shell.MakeDragIdList(usersItem))
-                      && Shell.IdListHasVirtual(Shell.MakeDragIdList("::{645FF040-5081-101B-9F08-00AA002F954E}"))
+                      && Shell.IdListHasVirtual(Shell.MakeDragIdList(Shell.RecycleBin))
                       && !Shell.IdListHasVirtual(Shell.MakeDragIdList(datedF[0]))
                       && !Shell.IdListHasVirtual(Shell.MakeDragIdList(dd)) && !Shell.IdListHasVirtual(null),
                       "IdListHasVirtual 從桌面拖「使用者」「資源回收筒」認得出是系統圖示，一般檔案與資料夾不會誤認");
