@@ -1219,7 +1219,8 @@ namespace DeskZone
 
         /// <summary>
         /// Disposes the items of a menu that is rebuilt, with their drop-downs and the bold fonts
-        /// set on them; each item leaves the menu as it is disposed.
+        /// set on them; each item leaves the menu as it is disposed, measuring its text with its
+        /// font as it goes, so a bold font is disposed only after its item.
         /// </summary>
         private static void DisposeItems(ToolStripItemCollection items)
         {
@@ -1229,8 +1230,9 @@ namespace DeskZone
             {
                 ToolStripMenuItem sub = it as ToolStripMenuItem;
                 if (sub != null && sub.HasDropDownItems) { DisposeItems(sub.DropDownItems); sub.DropDown.Dispose(); }
-                if (it.Font.Bold) it.Font.Dispose();
+                Font bold = it.Font.Bold ? it.Font : null;
                 it.Dispose();
+                if (bold != null) bold.Dispose();
             }
         }
 

@@ -248,8 +248,13 @@ namespace DeskZone.Tests
         {
             ZoneWindow z = Zone("甲", 100, 100, 300, 200, "a.txt");
             LicenseGate g = EndTrial();
-            ToolStripMenuItem line = (ToolStripMenuItem)Tray().Items[0];
-            Assert.True(line.Text == "試用期已過" && line.Font.Bold);
+            ContextMenuStrip tray = Tray();
+            ToolStripItem first = tray.Items[0];
+            tray.Show(100, 100);                                      // 打開、關上，再像下一次打開那樣重建同一個選單
+            tray.Close();
+            Call(app, "FillTrayMenu", tray);
+            ToolStripMenuItem line = (ToolStripMenuItem)tray.Items[0];
+            Assert.True(first.IsDisposed && line.Text == "試用期已過" && line.Font.Bold);
             line.PerformClick();
             LicenseDialog d = Application.OpenForms.OfType<LicenseDialog>().Single();
             Assert.Contains(d.Controls.OfType<Label>(), l => l.Text == g.Id.Code);
