@@ -152,7 +152,9 @@ API int TrackPopupMenuEx(void *hm, uint32_t flags, int x, int y, void *owner, vo
     p.m = hm;
     p.hot = -1;
     if (!p.m || p.m->n == 0 || !(p.d = dz_open())) return 0;
-    int s = DefaultScreen(p.d), pick = 0;
+    /* RENDER first, so that its close hook runs after Xft's and leaves no record of this connection. */
+    int s = DefaultScreen(p.d), pick = 0, ev, er;
+    XRenderQueryExtension(p.d, &ev, &er);
     p.font = XftFontOpenName(p.d, s, "WenQuanYi Micro Hei,sans-serif:pixelsize=14");
     if (!p.font) { dz_close(p.d); return 0; }
     p.w = 160;
