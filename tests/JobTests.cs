@@ -141,36 +141,24 @@ namespace DeskZone.Tests
         [DllImport("libX11.so.6")] private static extern int XSync(IntPtr d, bool discard);
         [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr d, uint keycode, bool press, IntPtr delay);
 
-        // 有別人（開著的選單）握住鍵盤
-        private static bool Held(IntPtr d)
-        {
-            if (XGrabKeyboard(d, XDefaultRootWindow(d), false, 1, 1, IntPtr.Zero) != 0) return true;
-            XUngrabKeyboard(d, IntPtr.Zero);
-            XSync(d, false);
-            return false;
-        }
-
         private static System.Threading.Thread ShellPick(int downs)
         {
             var t = new System.Threading.Thread(() =>
             {
-                IntPtr d = IntPtr.Zero;
-                for (int i = 0; i < 50 && (d = XOpenDisplay(IntPtr.Zero)) == IntPtr.Zero; i++) System.Threading.Thread.Sleep(20);
-                // 按鍵在路上掉了，選單就會一直開著等：一秒內沒關就從頭再按一次
-                for (int round = 0; round < 5; round++)
+                IntPtr d = XOpenDisplay(IntPtr.Zero);
+                for (int i = 0; i < 250 && XGrabKeyboard(d, XDefaultRootWindow(d), false, 1, 1, IntPtr.Zero) == 0; i++)
                 {
-                    for (int i = 0; i < 250 && !Held(d); i++) System.Threading.Thread.Sleep(20);
-                    for (int i = 0; i <= downs; i++)
-                    {
-                        uint k = XKeysymToKeycode(d, (IntPtr)(i < downs ? 0xFF54 /* Down */ : 0xFF0D /* Return */));
-                        XTestFakeKeyEvent(d, k, true, IntPtr.Zero);
-                        XTestFakeKeyEvent(d, k, false, IntPtr.Zero);
-                    }
+                    XUngrabKeyboard(d, IntPtr.Zero);
                     XSync(d, false);
-                    int wait = 0;
-                    while (wait < 200 && Held(d)) { System.Threading.Thread.Sleep(5); wait++; }
-                    if (wait < 200) break;
+                    System.Threading.Thread.Sleep(20);
                 }
+                for (int i = 0; i <= downs; i++)
+                {
+                    uint k = XKeysymToKeycode(d, (IntPtr)(i < downs ? 0xFF54 /* Down */ : 0xFF0D /* Return */));
+                    XTestFakeKeyEvent(d, k, true, IntPtr.Zero);
+                    XTestFakeKeyEvent(d, k, false, IntPtr.Zero);
+                }
+                XSync(d, false);
                 XCloseDisplay(d);
             });
             t.Start();
